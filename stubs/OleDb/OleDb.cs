@@ -35,13 +35,13 @@ namespace System.Data.OleDb
 
         public void Close()
         {
-            if (Workbook == null)
+            // A workbook without a sheet is no valid .xls file, so it is not written.
+            if (Workbook != null && Workbook.NumberOfSheets > 0)
             {
-                return;
-            }
-            using (FileStream stream = File.Create(path))
-            {
-                Workbook.Write(stream);
+                using (FileStream stream = File.Create(path))
+                {
+                    Workbook.Write(stream);
+                }
             }
             Workbook = null;
         }
