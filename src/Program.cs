@@ -47,9 +47,9 @@ namespace ExcelTransform
                         //取得要创建的EXCEL列数
                         for (num = 0; num < cloumn_num; num++)
                         {
-                            // Column names run 'A', 'B', ... by adding num to 'A', so past 26
-                            // columns they become non-letter characters.
-                            feildname = String.Format("{0} string", Convert.ToChar('A' + num));
+                            // Columns are named F1, F2, ... as Jet names them under HDR=NO, for
+                            // any count; the header line later overwrites this first row.
+                            feildname = String.Format("F{0} string", num + 1);
                             if (num < cloumn_num - 1)
                             {
                                 Buidsql += feildname + ",";
@@ -77,12 +77,15 @@ namespace ExcelTransform
                                 {
                                     // This native error is treated as a taken sheet name: the next
                                     // attempt appends eror_num, so "Report" becomes "Report0",
-                                    // then "Report1", and so on. Other errors with the same code
-                                    // still count up eror_num but retry the same statement, so the
-                                    // loop ends only on success or a different code.
+                                    // then "Report1", and so on. Any other error with the same
+                                    // code (a syntax error, say) is rethrown and ends the run.
                                     if (ex.Errors[0].NativeError == -534840599)
                                     {
                                         cmd.CommandText = String.Format(Buidsql, ltable_name, eror_num);
+                                    }
+                                    else
+                                    {
+                                        throw;
                                     }
                                     eror_num++;
                                 }

@@ -62,4 +62,23 @@ public class ProgramTests
         Assert.Equal(new[] { new[] { "Item", "Count" }, new[] { "ink", "2" } }, Rows("Report0"));
         Assert.Equal(new[] { new[] { "Item", "Count" }, new[] { "pad", "3" } }, Rows("Report1"));
     }
+
+    [Fact]
+    public void ASheetNameThatTheProviderRejectsEndsTheRunAndKeepsTheTextFile()
+    {
+        Assert.NotEqual(0, Run("1", "Bad]Name", Workbook, "Item", "pen"));
+
+        Assert.True(File.Exists(Input));
+    }
+
+    [Fact]
+    public void ConvertsMoreThan26Columns()
+    {
+        string[] header = Enumerable.Range(1, 30).Select(i => "H" + i).ToArray();
+        string[] values = Enumerable.Range(1, 30).Select(i => "v" + i).ToArray();
+
+        Assert.Equal(0, Run("30", "Wide", Workbook, string.Join(",", header), string.Join(",", values)));
+
+        Assert.Equal(new[] { header, values }, Rows("Wide"));
+    }
 }
