@@ -17,13 +17,18 @@ public class ProgramTests
     string Workbook => Path.Combine(folder, "out.xls");
     string Input => Path.Combine(folder, "ExcelTransform.txt");
 
-    // Runs the program as a user does: mono ExcelTransform.exe, with its text file beside it.
-    int Run(params string[] lines)
+    // Each test has a copy of the program in a folder of its own.
+    public ProgramTests()
     {
         foreach (string file in Directory.GetFiles(ProgramFolder))
         {
-            File.Copy(file, Path.Combine(folder, Path.GetFileName(file)), true);
+            File.Copy(file, Path.Combine(folder, Path.GetFileName(file)));
         }
+    }
+
+    // Runs the program as a user does: mono ExcelTransform.exe, with its text file beside it.
+    int Run(params string[] lines)
+    {
         File.WriteAllLines(Input, lines);
         using Process process = Process.Start(new ProcessStartInfo("mono", "ExcelTransform.exe") { WorkingDirectory = folder, RedirectStandardError = true });
         process.StandardError.ReadToEndAsync();
