@@ -71,8 +71,7 @@ namespace ExcelTransform
                             catch (OleDbException ex)
                             {
                                 // Only the Jet "syntax error or access violation" code is retried;
-                                // any other OleDb error ends the loop and the code below then
-                                // works on the unchanged command text.
+                                // any other OleDb error is rethrown and ends the run.
                                 if (ex.ErrorCode == -2147217900)
                                 {
                                     // This native error is treated as a taken sheet name: the next
@@ -91,7 +90,7 @@ namespace ExcelTransform
                                 }
                                 else
                                 {
-                                    break;
+                                    throw;
                                 }
                             }
                         }
