@@ -12,9 +12,9 @@ namespace ExcelTransform
             //定义创建EXCEL表格的模板
             String Buidsql = "CREATE TABLE [{0}{1}] (";
             //定义更新EXCEL表格数据的模板
-            String insertsql = "UPDATE [{0}$] SET F{1} = ?";
+            String updatesql = "UPDATE [{0}$] SET F{1} = ?";
             //定义用于执行的SQL语句
-            String statesql;
+            String sheet_name;
             String rowsql;
             String str_path;
             int num;
@@ -25,15 +25,15 @@ namespace ExcelTransform
             using (StreamReader sr = new System.IO.StreamReader(str_path + "ExcelTransform.txt", Encoding.Default))
             {
                 int begin, end, cloumn_num, eror_num;
-                String data_path, ltable_name, feildname, filepath;
-                data_path = sr.ReadLine();
+                String line, ltable_name, feildname, filepath;
+                line = sr.ReadLine();
                 //得到要生成的EXCEL表名
                 ltable_name = sr.ReadLine();
                 //文件路径
                 filepath = sr.ReadLine();
                 // The first line of the text file is the column count and must parse as an
                 // integer.
-                cloumn_num = int.Parse(data_path);
+                cloumn_num = int.Parse(line);
                 eror_num = 0;
                 //打开EXCEL文件
                 String pStr = string.Format(@"Provider=Microsoft.Jet.OLEDB.4.0;Data Source={0};Extended Properties='Excel 8.0;HDR=NO;'", filepath);
@@ -100,50 +100,50 @@ namespace ExcelTransform
                         // Pulls the sheet name out of the brackets of whichever CREATE TABLE
                         // statement succeeded, e.g. "[Report0] (A string,...)" gives "Report0", so
                         // later statements target the sheet actually created.
-                        statesql = cmd.CommandText.Substring(cmd.CommandText.IndexOf("[", 0) + 1, cmd.CommandText.IndexOf("]", 0) - cmd.CommandText.IndexOf("[", 0) - 1);
+                        sheet_name = cmd.CommandText.Substring(cmd.CommandText.IndexOf("[", 0) + 1, cmd.CommandText.IndexOf("]", 0) - cmd.CommandText.IndexOf("[", 0) - 1);
                         begin = 0;
-                        data_path = sr.ReadLine();
+                        line = sr.ReadLine();
                         for (num = 0; num < cloumn_num; num++)
                         {
 
-                            end = data_path.IndexOf(",", begin);
+                            end = line.IndexOf(",", begin);
                             // With HDR=NO Jet names columns F1, F2, ..., so column num is
                             // addressed as F(num+1). The UPDATE has no WHERE clause and sets that
                             // column in every existing row, which fills the header into the sheet
                             // while it is still empty of data.
-                            cmd.CommandText = String.Format(insertsql, statesql, num + 1);
+                            cmd.CommandText = String.Format(updatesql, sheet_name, num + 1);
                             cmd.Parameters.Clear();
                             if (num < cloumn_num - 1)
                             {
                                 // Assumes at least cloumn_num-1 commas; a shorter line makes end
                                 // -1 and Substring throws. Extra fields after the last counted
                                 // comma are folded into the final value.
-                                cmd.Parameters.AddWithValue("@value", data_path.Substring(begin, end - begin));
+                                cmd.Parameters.AddWithValue("@value", line.Substring(begin, end - begin));
 
                             }
                             else
                             {
-                                cmd.Parameters.AddWithValue("@value", data_path.Substring(begin, data_path.Length - begin));
+                                cmd.Parameters.AddWithValue("@value", line.Substring(begin, line.Length - begin));
                             }
                             cmd.ExecuteNonQuery();
                             begin = end + 1;
                         }
-                        while ((data_path = sr.ReadLine()) != null)
+                        while ((line = sr.ReadLine()) != null)
                         {
-                            rowsql = String.Format("INSERT INTO [{0}] VALUES(", statesql);
+                            rowsql = String.Format("INSERT INTO [{0}] VALUES(", sheet_name);
                             cmd.Parameters.Clear();
                             begin = 0;
                             for (num = 0; num < cloumn_num; num++)
                             {
-                                end = data_path.IndexOf(",", begin);
+                                end = line.IndexOf(",", begin);
                                 if (num < cloumn_num - 1)
                                 {
-                                    feildname = data_path.Substring(begin, end - begin);
+                                    feildname = line.Substring(begin, end - begin);
                                     rowsql += "?,";
                                 }
                                 else
                                 {
-                                    feildname = data_path.Substring(begin, data_path.Length - begin);
+                                    feildname = line.Substring(begin, line.Length - begin);
                                     rowsql += "?)";
                                 }
                                 cmd.Parameters.AddWithValue("@p" + num, feildname);
