@@ -10,7 +10,7 @@ namespace ExcelTransform
         static void Main(string[] args)
         {
             //定义创建EXCEL表格的模板
-            String Buidsql = "CREATE TABLE [{0}{1}] (";
+            String buildsql = "CREATE TABLE [{0}{1}] (";
             //定义更新EXCEL表格数据的模板
             String updatesql = "UPDATE [{0}$] SET F{1} = ?";
             //定义用于执行的SQL语句
@@ -24,17 +24,17 @@ namespace ExcelTransform
             str_path = str_path.Substring(0, str_path.Length - "ExcelTransform.exe".Length);
             using (StreamReader sr = new System.IO.StreamReader(str_path + "ExcelTransform.txt", Encoding.Default))
             {
-                int begin, end, cloumn_num, eror_num;
-                String line, ltable_name, feildname, filepath;
+                int begin, end, column_num, error_num;
+                String line, table_name, fieldname, filepath;
                 line = sr.ReadLine();
                 //得到要生成的EXCEL表名
-                ltable_name = sr.ReadLine();
+                table_name = sr.ReadLine();
                 //文件路径
                 filepath = sr.ReadLine();
                 // The first line of the text file is the column count and must parse as an
                 // integer.
-                cloumn_num = int.Parse(line);
-                eror_num = 0;
+                column_num = int.Parse(line);
+                error_num = 0;
                 //打开EXCEL文件
                 String pStr = string.Format(@"Provider=Microsoft.Jet.OLEDB.4.0;Data Source={0};Extended Properties='Excel 8.0;HDR=NO;'", filepath);
                 using (OleDbConnection conn = new OleDbConnection(pStr))
@@ -45,22 +45,22 @@ namespace ExcelTransform
                     {
                         cmd.Connection = conn;
                         //取得要创建的EXCEL列数
-                        for (num = 0; num < cloumn_num; num++)
+                        for (num = 0; num < column_num; num++)
                         {
                             // Columns are named F1, F2, ... as Jet names them under HDR=NO, for
                             // any count; the header line later overwrites this first row.
-                            feildname = String.Format("F{0} string", num + 1);
-                            if (num < cloumn_num - 1)
+                            fieldname = String.Format("F{0} string", num + 1);
+                            if (num < column_num - 1)
                             {
-                                Buidsql += feildname + ",";
+                                buildsql += fieldname + ",";
                             }
                             else
                             {
-                                Buidsql += feildname + ")";
+                                buildsql += fieldname + ")";
                             }
                         }
                         //生成以话题命名的EXCEL表。
-                        cmd.CommandText = String.Format(Buidsql, ltable_name, "");
+                        cmd.CommandText = String.Format(buildsql, table_name, "");
                         do
                         {
                             try
@@ -75,18 +75,18 @@ namespace ExcelTransform
                                 if (ex.ErrorCode == -2147217900)
                                 {
                                     // This native error is treated as a taken sheet name: the next
-                                    // attempt appends eror_num, so "Report" becomes "Report0",
+                                    // attempt appends error_num, so "Report" becomes "Report0",
                                     // then "Report1", and so on. Any other error with the same
                                     // code (a syntax error, say) is rethrown and ends the run.
                                     if (ex.Errors[0].NativeError == -534840599)
                                     {
-                                        cmd.CommandText = String.Format(Buidsql, ltable_name, eror_num);
+                                        cmd.CommandText = String.Format(buildsql, table_name, error_num);
                                     }
                                     else
                                     {
                                         throw;
                                     }
-                                    eror_num++;
+                                    error_num++;
                                 }
                                 else
                                 {
@@ -103,7 +103,7 @@ namespace ExcelTransform
                         sheet_name = cmd.CommandText.Substring(cmd.CommandText.IndexOf("[", 0) + 1, cmd.CommandText.IndexOf("]", 0) - cmd.CommandText.IndexOf("[", 0) - 1);
                         begin = 0;
                         line = sr.ReadLine();
-                        for (num = 0; num < cloumn_num; num++)
+                        for (num = 0; num < column_num; num++)
                         {
 
                             end = line.IndexOf(",", begin);
@@ -113,9 +113,9 @@ namespace ExcelTransform
                             // while it is still empty of data.
                             cmd.CommandText = String.Format(updatesql, sheet_name, num + 1);
                             cmd.Parameters.Clear();
-                            if (num < cloumn_num - 1)
+                            if (num < column_num - 1)
                             {
-                                // Assumes at least cloumn_num-1 commas; a shorter line makes end
+                                // Assumes at least column_num-1 commas; a shorter line makes end
                                 // -1 and Substring throws. Extra fields after the last counted
                                 // comma are folded into the final value.
                                 cmd.Parameters.AddWithValue("@value", line.Substring(begin, end - begin));
@@ -133,20 +133,20 @@ namespace ExcelTransform
                             rowsql = String.Format("INSERT INTO [{0}] VALUES(", sheet_name);
                             cmd.Parameters.Clear();
                             begin = 0;
-                            for (num = 0; num < cloumn_num; num++)
+                            for (num = 0; num < column_num; num++)
                             {
                                 end = line.IndexOf(",", begin);
-                                if (num < cloumn_num - 1)
+                                if (num < column_num - 1)
                                 {
-                                    feildname = line.Substring(begin, end - begin);
+                                    fieldname = line.Substring(begin, end - begin);
                                     rowsql += "?,";
                                 }
                                 else
                                 {
-                                    feildname = line.Substring(begin, line.Length - begin);
+                                    fieldname = line.Substring(begin, line.Length - begin);
                                     rowsql += "?)";
                                 }
-                                cmd.Parameters.AddWithValue("@p" + num, feildname);
+                                cmd.Parameters.AddWithValue("@p" + num, fieldname);
 
                                 begin = end + 1;
                             }
