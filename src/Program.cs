@@ -22,7 +22,7 @@ namespace ExcelTransform
             // Assumes the executable is named exactly ExcelTransform.exe; the input text file must
             // sit in the same folder.
             str_path = str_path.Substring(0, str_path.Length - "ExcelTransform.exe".Length);
-            using (StreamReader sr = new System.IO.StreamReader(str_path + "ExcelTransform.txt", Encoding.Default))
+            using (StreamReader sr = new StreamReader(str_path + "ExcelTransform.txt", Encoding.Default))
             {
                 int begin, end, column_num, error_num;
                 String line, table_name, fieldname, filepath;
@@ -94,7 +94,6 @@ namespace ExcelTransform
                                 }
                             }
                         }
-
                         while (true);
 
                         // Pulls the sheet name out of the brackets of whichever CREATE TABLE
